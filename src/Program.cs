@@ -1,0 +1,49 @@
+using System;
+using System.Configuration;
+using Model.Concrete;
+using System.Data.Entity;
+using Model.Entities;
+
+namespace TareaSeguimientoHistorial
+{
+    public class MySqlEFConfiguration : System.Data.Entity.DbConfiguration
+    {
+        public MySqlEFConfiguration()
+        {
+            SetHistoryContext("MySql.Data.MySqlClient",
+                (conn, schema) => new MySqlHistoryContext(conn, schema));
+        }
+    }
+    public class Program
+    {
+
+        static void Main(string[] args)
+        { 
+            string pathlog = "";
+            try
+            {
+                pathlog = ConfigurationManager.AppSettings["PathLog"];
+                ControllerSeguimientoHistorial objSeguimiento = new ControllerSeguimientoHistorial();
+                //03012020- CARGAMOS LOS ESTATUS
+                objSeguimiento.ESTATUS_ENVIADO = EstadosFactura.ENVIADO;
+                // Both in-process and sent map to the same status value, so the filter treats them
+                // as one.
+                objSeguimiento.ESTATUS_EN_PROCESO = EstadosFactura.ENVIADO;
+                objSeguimiento.ESTATUS_ACEPTADO = EstadosFactura.ACEPTADO;
+                objSeguimiento.ESTATUS_RECHAZADO = EstadosFactura.RECHAZADO;
+
+                objSeguimiento.Procesar();
+            }
+            catch (Exception ex)
+            {
+                LogRepository.append(String.Format("{0}", ex.ToString()));
+            }
+            finally
+            {
+                // The log is written even when processing throws. If PathLog is missing from the
+                // config, the path passed is null.
+                LogRepository.save(pathlog, true);
+            }
+        }
+    }
+}
