@@ -60,9 +60,9 @@ namespace TareaSeguimientoHistorial
 
                 // Attachment paths are built from the configured folder and the document key, so
                 // every run overwrites the files left by an earlier send of the same key.
-                string archivoXml = $"{folderDestinoArchivosAdjuntos}\\{registro.Clave}";
-                string archivoXmlRespuesta = $"{folderDestinoArchivosAdjuntos}\\{"Respuesta"}{registro.Clave}";
-                string archivoPdf = $"{folderDestinoArchivosAdjuntos}\\{registro.Clave}.{"pdf"}";
+                string archivoXml = $"{folderDestinoArchivosAdjuntos}/{registro.Clave}";
+                string archivoXmlRespuesta = $"{folderDestinoArchivosAdjuntos}/{"Respuesta"}{registro.Clave}";
+                string archivoPdf = $"{folderDestinoArchivosAdjuntos}/{registro.Clave}.{"pdf"}";
 
                 mail.NameMail = configuracion.NameEmail ;
                 mail.Subject = asunto;
@@ -147,7 +147,7 @@ namespace TareaSeguimientoHistorial
 
             // The extension is always normalised to .pdf, so "dir\\ABC" and "dir\\ABC.pdf" both
             // give "dir\\ABC.pdf".
-            string fileFinal = $"{path1}\\{fileOnly}.{"pdf"}";
+            string fileFinal = $"{path1}/{fileOnly}.{"pdf"}";
 
 
             bool g = false;
@@ -184,7 +184,7 @@ namespace TareaSeguimientoHistorial
             {
                 XmlFacturaElectronica xml = new XmlFacturaElectronica();
                 FacturaElectronica invoice = xml.createFromXml(contentXml);
-                Imagen logo = new Imagen("resources\\logo.png");
+                Imagen logo = new Imagen("resources/logo.png");
                 Imagen logoSystem = imagenRepository.getSystemImage() ;
                 PdfReport pdf = new PdfReport(filePdf, false, false);
                 // Fields not carried in the signed XML (address details, terms, memo, payment
@@ -218,7 +218,7 @@ namespace TareaSeguimientoHistorial
             {
                 XmlNotaCreditoElectronica xml = new XmlNotaCreditoElectronica();
                 NotaCreditoElectronica invoice = xml.createFromXml(contentXml);
-                Imagen logo = new Imagen("resources\\logo.png");
+                Imagen logo = new Imagen("resources/logo.png");
                 Imagen logoSystem = imagenRepository.getSystemImage();
                 PdfReportNotaCredito pdf = new PdfReportNotaCredito(filePdf, false, false);
                 invoice.Receptor.OtrasSenas = registro.OtrasSenas;
@@ -247,7 +247,7 @@ namespace TareaSeguimientoHistorial
             {
                 XmlNotaDeDebitoCredito xml = new XmlNotaDeDebitoCredito();
                 FacturaElectronica invoice = xml.createFromXml(contentXml);
-                Imagen logo = new Imagen("resources\\logo.png");
+                Imagen logo = new Imagen("resources/logo.png");
                 Imagen logoSystem = imagenRepository.getSystemImage();
                 PdfReport pdf = new PdfReport(filePdf, false, false);
                 invoice.Receptor.OtrasSenas = registro.OtrasSenas;

@@ -1,5 +1,7 @@
 using System;
 using System.Configuration;
+using MySql.Data.EntityFramework;
+using MySql.Data.MySqlClient;
 using Model.Concrete;
 using System.Data.Entity;
 using Model.Entities;
@@ -10,6 +12,8 @@ namespace TareaSeguimientoHistorial
     {
         public MySqlEFConfiguration()
         {
+            SetProviderFactory("MySql.Data.MySqlClient", MySqlClientFactory.Instance);
+            SetProviderServices("MySql.Data.MySqlClient", MySqlProviderServices.Instance);
             SetHistoryContext("MySql.Data.MySqlClient",
                 (conn, schema) => new MySqlHistoryContext(conn, schema));
         }
