@@ -55,6 +55,7 @@ namespace TareaSeguimientoHistorial
                     // On rejection the mail goes only to CorreoElectronico with no CC, while
                     // acceptance sends to the customer's first address and copies the rest.
                     mailPara = registro.CorreoElectronico;
+                    body = getBodyFail(registro);
                     System.Console.WriteLine($"Rechazo Mail:: {MailsAndCC.SecondsMail(registro.CorreoElectronico)}");
                     }
 
@@ -105,9 +106,7 @@ namespace TareaSeguimientoHistorial
                 string modoEnvio = aceptado ? "Aceptado" : "Rechazado";
                 LogRepository.append($"Resumen del envio de email.");
                 LogRepository.append($"Tipo de envio: {modoEnvio}");
-                // This logs CorreoElectronico even when the accepted branch actually sent to
-                // CorreoElectronicoCustomer.
-                LogRepository.append($"Address: {registro.CorreoElectronico}");
+                LogRepository.append($"Address: {mailPara}");
                 LogRepository.append($"Enviado con exito: {enviado.ToString()}");
             }
             catch (Exception ex)

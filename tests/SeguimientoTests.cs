@@ -108,7 +108,35 @@ namespace Tests
                 Assert.Equal(("procesando", false), (registros[Procesando].EstatusFactura, registros[Procesando].CorreoElectronicoEnviado));
                 Assert.Equal((EstadosFactura.ENVIADO, null), (registros[Desconocida].EstatusFactura, registros[Desconocida].RespuestaXml));
             }
+
             Assert.Equal(2, mails.Length);
+            MimeMessage aceptado = mails.Single(m => m.Subject.StartsWith("Respuesta aceptación"));
+            Assert.Equal("cliente@local", aceptado.To.Mailboxes.Single().Address);
+            Assert.Equal(new[] { "copia1@local", "copia2@local" }, aceptado.Cc.Mailboxes.Select(m => m.Address));
+            Assert.Equal(new[] { $"{Aceptada}.xml", $"Respuesta{Aceptada}.xml", $"{Aceptada}.pdf", "orden.txt" },
+                aceptado.Attachments.OfType<MimePart>().Select(a => a.FileName));
+            Assert.Contains(Aceptada.Substring(21, 20), PdfText(Path.Combine(carpeta, $"{Aceptada}.pdf")));
+
+            MimeMessage rechazo = mails.Single(m => m.Subject.StartsWith("Respuesta de rechazo"));
+            Assert.Equal("emisor@local", rechazo.To.Mailboxes.Single().Address);
+            Assert.Empty(rechazo.Cc);
+            Assert.Contains("ha sido rechazado por parte de hacienda", rechazo.HtmlBody);
+        }
+
+        [Theory]
+        [InlineData("NotaCreditoElectronica", "Nota de Crédito Electrónica")]
+        [InlineData("NotaDebitoElectronica", "Nota de Débito Electrónica")]
+        public void SavePdfHaceElReporteDeLaRaizDelXml(string raiz, string titulo)
+        {
+            string pdf = Path.Combine(carpeta, "nota.pdf");
+            Assert.True(ControllerMail.getInstance().savePdf(Registro(titulo, raiz, Rechazada), Xml(raiz, Rechazada), pdf));
+            Assert.Contains(titulo, PdfText(pdf));
+        }
+
+        [Fact]
+        public void SendMailSinServidorSmtpDevuelveFalse()
+        {
+            Assert.False(ControllerMail.getInstance().sendMail(Registro(RegistroHistorial.TIPO_DOC_FACTURA, "FacturaElectronica", Aceptada)));
         }
     }
 }
