@@ -93,8 +93,6 @@ namespace MySql.Data.EntityFramework
                     return "NULL";
                 case DbIsNullExpression isNull:
                     return $"({Sql(isNull.Argument, command)} IS NULL)";
-                case DbNotExpression not:
-                    return $"(NOT {Sql(not.Argument, command)})";
                 case DbAndExpression and:
                     return $"({Sql(and.Left, command)} AND {Sql(and.Right, command)})";
                 case DbOrExpression or:
