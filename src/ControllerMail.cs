@@ -120,7 +120,7 @@ namespace TareaSeguimientoHistorial
 
         public bool saveXml(string contentXml, ref string path)
         {
-            bool g = true;
+            bool guardado = true;
             try
             {
                 // The comparison is case-insensitive, so "ABC.XML" is kept as is, while "ABC"
@@ -133,23 +133,23 @@ namespace TareaSeguimientoHistorial
             }
             catch (Exception ex)
             {
-                g = false;
+                guardado = false;
                 System.Console.WriteLine($"Error: {ex}");
             }
-            return g;
+            return guardado;
         }
 
         public bool savePdf(RegistroHistorial registro, string contentXml, string path)
         {
             string fileOnly = System.IO.Path.GetFileNameWithoutExtension(path);
-            string path1 = System.IO.Path.GetDirectoryName(path);
+            string directorio = System.IO.Path.GetDirectoryName(path);
 
             // The extension is always normalised to .pdf, so "dir\\ABC" and "dir\\ABC.pdf" both
             // give "dir\\ABC.pdf".
-            string fileFinal = $"{path1}/{fileOnly}.{"pdf"}";
+            string fileFinal = $"{directorio}/{fileOnly}.{"pdf"}";
 
 
-            bool g = false;
+            bool generado = false;
             // These checks are independent, and the last matching one sets the result. The order
             // is credit note, then invoice, then debit note.
             bool isNotaCredito = contentXml.Contains("<NotaCreditoElectronica");
@@ -159,26 +159,26 @@ namespace TareaSeguimientoHistorial
 
             if (isNotaCredito)
             {
-                g = createNotaCredito(registro, contentXml, fileFinal);
-                Console.WriteLine("IsNotaCredito: " + g.ToString());
+                generado = createNotaCredito(registro, contentXml, fileFinal);
+                Console.WriteLine("IsNotaCredito: " + generado.ToString());
             }
 
             if (isFactura)
             {
-                g = createFactura(registro, contentXml, fileFinal);
-                Console.WriteLine("isFactura: " + g.ToString());
+                generado = createFactura(registro, contentXml, fileFinal);
+                Console.WriteLine("isFactura: " + generado.ToString());
             }
             if (isNotaDebito)
             {
-                g = createNotaDebito(registro, contentXml, fileFinal);
-                Console.WriteLine("isNotaDebito: " + g.ToString());
+                generado = createNotaDebito(registro, contentXml, fileFinal);
+                Console.WriteLine("isNotaDebito: " + generado.ToString());
             }
-            return g;
+            return generado;
         }
 
         private bool createFactura(RegistroHistorial registro, string contentXml, string filePdf)
         {
-            bool g = true;
+            bool generado = true;
             try
             {
                 XmlFacturaElectronica xml = new XmlFacturaElectronica();
@@ -197,22 +197,22 @@ namespace TareaSeguimientoHistorial
                 pdf.EmpresaReceptor = invoice.Receptor;
                 pdf.Factura = invoice;
 
-                g = pdf.create(configuracionRepository.getConfiguracion(), logoSystem, logo, "");
+                generado = pdf.create(configuracionRepository.getConfiguracion(), logoSystem, logo, "");
             }
             catch (Exception ex)
             {
-                g = false;
+                generado = false;
                 System.Console.WriteLine(ex.ToString());
             }
 
 
-            return g;
+            return generado;
         }
 
         private bool createNotaCredito(RegistroHistorial registro, string contentXml, string filePdf)
         {
 
-            bool g = true;
+            bool generado = true;
             try
             {
                 XmlNotaCreditoElectronica xml = new XmlNotaCreditoElectronica();
@@ -227,21 +227,21 @@ namespace TareaSeguimientoHistorial
                 pdf.EmpresaEmisor = invoice.Emisor;
                 pdf.NotaCredito = invoice;
 
-               g = pdf.create(configuracionRepository.getConfiguracion(), logoSystem, logo, "");
+               generado = pdf.create(configuracionRepository.getConfiguracion(), logoSystem, logo, "");
             }
             catch (Exception ex)
             {
-                g = false;
+                generado = false;
                 Console.WriteLine(ex.ToString());
             }
 
 
-            return g;
+            return generado;
         }
 
         private bool createNotaDebito(RegistroHistorial registro, string contentXml, string filePdf)
         {
-            bool g = true;
+            bool generado = true;
             try
             {
                 XmlNotaDeDebitoCredito xml = new XmlNotaDeDebitoCredito();
@@ -263,15 +263,15 @@ namespace TareaSeguimientoHistorial
 
 
 
-                g = pdf.create(configuracionRepository.getConfiguracion(), logoSystem, logo, "");
+                generado = pdf.create(configuracionRepository.getConfiguracion(), logoSystem, logo, "");
             }
             catch (Exception ex)
             {
-                g = false;
+                generado = false;
                 Console.WriteLine(ex.ToString());
             }
 
-            return g;
+            return generado;
         }
 
         private string getBody(RegistroHistorial registro)

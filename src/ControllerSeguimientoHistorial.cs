@@ -32,7 +32,7 @@ namespace TareaSeguimientoHistorial
                 throw new Exception("Defina las claves de los estatus en el archivo .config");
             }
             DateTime t1 = DateTime.Now;
-            EFRegistroHistorialRepository r01 = new EFRegistroHistorialRepository();
+            EFRegistroHistorialRepository registroRepository = new EFRegistroHistorialRepository();
             EFEmpresaCRRepository ec = new EFEmpresaCRRepository();
             EFConfiguracionRepository cr = new EFConfiguracionRepository();
             FacturaElectronicaServices consultarHacienda01 = new FacturaElectronicaServices(ec, cr);
@@ -41,7 +41,7 @@ namespace TareaSeguimientoHistorial
             // Records are also reselected while their email is unsent, so a failed email is
             // retried on every run even after a final status.
             List<RegistroHistorial> registros =
-                r01.getAll().Where(r =>
+                registroRepository.getAll().Where(r =>
                 r.EstatusFactura == ESTATUS_EN_PROCESO ||
                 r.EstatusFactura == ESTATUS_ENVIADO ||
                 r.CorreoElectronicoEnviado == false
@@ -102,7 +102,7 @@ namespace TareaSeguimientoHistorial
                         // Only a queried record is saved. If the status is neither accepted nor
                         // rejected, the flag becomes false and the record stays pending.
                         r.CorreoElectronicoEnviado = enviado;
-                        r01.update(r);
+                        registroRepository.update(r);
                     }
                 }
                 catch (Exception ex)
