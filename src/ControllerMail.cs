@@ -35,7 +35,6 @@ namespace TareaSeguimientoHistorial
                 //20200130 GUARDAMOS EL CORREO DEL CUSTOMER
                 string body = getBody(registro);
                 string asunto = "";
-                string correoDestino = registro.CorreoElectronicoCustomer;
                 string mailPara = String.Empty;
                 string mailCc = String.Empty;
 
@@ -62,8 +61,8 @@ namespace TareaSeguimientoHistorial
                 // Attachment paths are built from the configured folder and the document key, so
                 // every run overwrites the files left by an earlier send of the same key.
                 string archivoXml = $"{folderDestinoArchivosAdjuntos}/{registro.Clave}";
-                string archivoXmlRespuesta = $"{folderDestinoArchivosAdjuntos}/{"Respuesta"}{registro.Clave}";
-                string archivoPdf = $"{folderDestinoArchivosAdjuntos}/{registro.Clave}.{"pdf"}";
+                string archivoXmlRespuesta = $"{folderDestinoArchivosAdjuntos}/Respuesta{registro.Clave}";
+                string archivoPdf = $"{folderDestinoArchivosAdjuntos}/{registro.Clave}.pdf";
 
                 mail.NameMail = configuracion.NameEmail ;
                 mail.Subject = asunto;
@@ -146,7 +145,7 @@ namespace TareaSeguimientoHistorial
 
             // The extension is always normalised to .pdf, so "dir\\ABC" and "dir\\ABC.pdf" both
             // give "dir\\ABC.pdf".
-            string fileFinal = $"{directorio}/{fileOnly}.{"pdf"}";
+            string fileFinal = $"{directorio}/{fileOnly}.pdf";
 
 
             bool generado = false;

@@ -108,8 +108,7 @@ namespace TareaSeguimientoHistorial
                 catch (Exception ex)
                 {
 
-                    string _message = $"Error al procesar registro.{ex.ToString()}";
-                    LogRepository.append(_message);
+                    LogRepository.append($"Error al procesar registro.{ex}");
                 }
             }
             DateTime t2 = DateTime.Now;
@@ -120,9 +119,7 @@ namespace TareaSeguimientoHistorial
 
         private bool sendMail(RegistroHistorial registro, bool aceptado)
         {
-            ControllerMail sendr = ControllerMail.getInstance();
-            bool enviado = sendr.sendMail(registro, aceptado);
-            return enviado;
+            return ControllerMail.getInstance().sendMail(registro, aceptado);
         }
 
     }

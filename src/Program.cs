@@ -40,7 +40,7 @@ namespace TareaSeguimientoHistorial
             }
             catch (Exception ex)
             {
-                LogRepository.append(String.Format("{0}", ex.ToString()));
+                LogRepository.append(ex.ToString());
             }
             finally
             {
